@@ -14,15 +14,15 @@ namespace MIBERA.Tests {
             return server.Execute(command + " " + requisition + " " + argument);
         }
 
-        // STATUS, USERNAME and ASSIGNED_USER of the requisition's row.
+        // STATUS, USERNAME, NOTE and ASSIGNED_USER of the requisition's row.
         private object[] Recorded() {
             using (MySqlConnection connection = new MySqlConnection(Environment.GetEnvironmentVariable("WORKFLOW_CONNECTION_STRING"))) {
                 connection.Open();
-                MySqlCommand command = new MySqlCommand("SELECT STATUS, USERNAME, ASSIGNED_USER FROM WFL_REQUISITIONS WHERE ID = @id", connection);
+                MySqlCommand command = new MySqlCommand("SELECT STATUS, USERNAME, NOTE, ASSIGNED_USER FROM WFL_REQUISITIONS WHERE ID = @id", connection);
                 command.Parameters.AddWithValue("@id", requisition);
                 using (MySqlDataReader reader = command.ExecuteReader()) {
                     Assert.True(reader.Read());
-                    return new object[] { reader[0], reader[1], reader[2] };
+                    return new object[] { reader[0], reader[1], reader[2], reader[3] };
                 }
             }
         }
@@ -36,13 +36,13 @@ namespace MIBERA.Tests {
         public void ApproveAtEachStepMovesTheDocumentOnAndTheAssignmentCompletes() {
             Run("submit", "STAFF1");
             Assert.Equal(requisition + ": held by EMPLOYEE2 (Employee Two)", Run("approve"));
-            Assert.Equal(new object[] { 1, "MGR1", DBNull.Value }, Recorded());
+            Assert.Equal(new object[] { 1, "MGR1", DBNull.Value, DBNull.Value }, Recorded());
             Assert.Equal(requisition + ": held by PROC1 (Pat Procurement)", Run("approve"));
-            Assert.Equal(new object[] { 1, "EMPLOYEE2", DBNull.Value }, Recorded());
+            Assert.Equal(new object[] { 1, "EMPLOYEE2", DBNull.Value, DBNull.Value }, Recorded());
             Assert.Equal(requisition + ": held by EMPLOYEE1 (Employee One)", Run("approve"));
             Assert.Equal(requisition + ": held by PROC1 (Pat Procurement)", Run("approve"));
             Assert.Equal(requisition + ": completed", Run("assign", "BUYER1"));
-            Assert.Equal("BUYER1", Recorded()[2]);
+            Assert.Equal("BUYER1", Recorded()[3]);
         }
 
         [Theory]
